@@ -1,6 +1,21 @@
 using System;
+using static belveRix.belveRix;
 
 namespace belveRix {
+    /// <summary>
+    /// Names an application by its executable_name, which ToString() returns.
+    /// </summary>
+    public class ApplicationIdentifier {
+        private readonly string executable_name;
+
+        public ApplicationIdentifier(string executable_name) {
+            this.executable_name = executable_name;
+        }
+
+        public override string ToString() {
+            return executable_name;
+        }
+    }
     /// <summary>
     /// Holds only an error message string.
     /// </summary>

@@ -132,7 +132,7 @@ namespace belveRix
         public belveRix()
         {
             client = new HttpClient();
-            client.BaseAddress = new Uri("https://service.melnovex.example/");
+            client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("MELNOVEX_URL") ?? "https://service.melnovex.example/");
 
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -931,17 +931,18 @@ namespace belveRix
 
                 HttpResponseMessage response = await client.PostAsync(string.Format("api/projects/{0}/uploadChunks", project.id), formData).ConfigureAwait(false);
 
-                // The body is read as an error object before the status is checked, so the
-                // server's error text can go into the exception. The same content is then read
-                // again as UploadedFiles on success.
-                var err = await response.Content.ReadAsAsync<GeneralError>().ConfigureAwait(false);
+                // The body is read once, as text, before the status is checked, so the server's
+                // error text can go into the exception and the same text is parsed as
+                // UploadedFiles on success.
+                string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var err = JsonConvert.DeserializeObject<GeneralError>(body);
 
                 if(!response.IsSuccessStatusCode)
                 {
                     throw new InvalidOperationException(err.error);
                 }
 
-                return await response.Content.ReadAsAsync<UploadedFiles>().ConfigureAwait(false);
+                return JsonConvert.DeserializeObject<UploadedFiles>(body);
             }
         }
 
