@@ -32,6 +32,7 @@ namespace obdaVia
         internal RibbonGroup group1;
         internal RibbonButton login_button;
         internal RibbonButton run_button;
+        internal RibbonButton show_results_button;
         internal RibbonButton change_project_button;
         internal RibbonCheckBox collate_checkbox;
         internal RibbonDropDown job_dropdown;
@@ -64,6 +65,7 @@ namespace obdaVia
             this.change_project_button = this.Factory.CreateRibbonButton();
             this.job_dropdown = this.Factory.CreateRibbonDropDown();
             this.run_button = this.Factory.CreateRibbonButton();
+            this.show_results_button = this.Factory.CreateRibbonButton();
             this.output_dropdown = this.Factory.CreateRibbonDropDown();
             this.collate_checkbox = this.Factory.CreateRibbonCheckBox();
             this.add_jobname_checkbox = this.Factory.CreateRibbonCheckBox();
@@ -84,6 +86,7 @@ namespace obdaVia
             this.group1.Items.Add(this.change_project_button);
             this.group1.Items.Add(this.job_dropdown);
             this.group1.Items.Add(this.run_button);
+            this.group1.Items.Add(this.show_results_button);
             this.group1.Items.Add(this.output_dropdown);
             this.group1.Items.Add(this.collate_checkbox);
             this.group1.Items.Add(this.add_jobname_checkbox);
@@ -119,6 +122,13 @@ namespace obdaVia
             this.run_button.Name = "run_button";
             this.run_button.ShowImage = true;
             this.run_button.Click += new RibbonControlEventHandler(this.run_button_Click);
+            // 
+            // show_results_button
+            // 
+            this.show_results_button.Enabled = false;
+            this.show_results_button.Label = "Show Results";
+            this.show_results_button.Name = "show_results_button";
+            this.show_results_button.Click += new RibbonControlEventHandler(this.show_results_button_Click);
             // 
             // output_dropdown
             // 
@@ -167,6 +177,7 @@ namespace obdaVia
         private void loggedIn(bool logged)
         {
             run_button.Enabled = logged;
+            show_results_button.Enabled = logged;
             output_dropdown.Enabled = logged;
             job_dropdown.Enabled = logged;
             change_project_button.Enabled = logged;

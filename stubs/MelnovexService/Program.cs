@@ -268,7 +268,8 @@ async Task Run(Job job, CancellationToken token)
             lines.Add(input.filename!);
             if (input.filename!.EndsWith(".xlsx"))
             {
-                using var book = new XLWorkbook(input.filepath);
+                using var stream = File.OpenRead(input.filepath!);
+                using var book = new XLWorkbook(stream);
                 foreach (var sheet in book.Worksheets)
                 {
                     var rows = new JsonArray();
