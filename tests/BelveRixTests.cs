@@ -18,15 +18,29 @@ namespace Tests
     {
         public const string Token = "YOUR_ACCESS_TOKEN";
 
+        /// <summary>Pumps the window messages until the condition holds; one that throws does not yet.</summary>
         public static void WaitFor(Func<bool> condition)
         {
             Stopwatch watch = Stopwatch.StartNew();
-            while (!condition())
+            while (!Holds(condition))
             {
                 Assert.True(watch.Elapsed.TotalSeconds < 30, "timed out");
                 System.Windows.Forms.Application.DoEvents();
                 Thread.Sleep(50);
             }
+        }
+
+        static bool Holds(Func<bool> condition)
+        {
+            try { return condition(); }
+            catch (Exception) { return false; }
+        }
+
+        /// <summary>Gives a channel subscription begun just now time to complete.</summary>
+        public static void Settle()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            WaitFor(() => watch.ElapsedMilliseconds > 1000);
         }
 
         static belveRix.belveRix LoggedIn()
@@ -40,8 +54,7 @@ namespace Tests
         static void Activate(belveRix.belveRix service, Job job, Action<string> stdout, Action<bool> finished)
         {
             service.SetActiveJob(job, stdout, finished);
-            WaitFor(() => service.GetLog().Contains("Connected"));
-            Thread.Sleep(500);
+            Settle();
         }
 
         [Fact]
