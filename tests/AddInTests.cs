@@ -96,11 +96,14 @@ namespace Tests
             Settle();
         }
 
-        /// <summary>Results are written as text, so a number cell turning into text shows them.</summary>
-        void RunAndWaitForResults(string sheet)
+        /// <summary>
+        /// Results are written as text, sheet by sheet, so a number cell of the last sheet turning
+        /// into text shows them all.
+        /// </summary>
+        void RunAndWaitForResults()
         {
             Click("run_button");
-            WaitFor(() => book.Worksheets[sheet].Cells[2, 2].Value2 is string);
+            WaitFor(() => book.Worksheets["Resources"].Cells[2, 2].Value2 is string);
         }
 
         string ConsoleText()
@@ -149,12 +152,12 @@ namespace Tests
             ((CheckBox)Ribbon<RibbonCheckBox>("collate_checkbox").Control).Checked = false;
             ((CheckBox)Ribbon<RibbonCheckBox>("add_jobname_checkbox").Control).Checked = true;
 
-            RunAndWaitForResults("Tasks");
+            RunAndWaitForResults();
             WaitFor(() => ConsoleText().Contains("Second job.Resources.json"));
             Assert.Contains("Second job.Tasks.json", ConsoleText());
             Assert.Equal("Build", book.Worksheets["Tasks"].Cells[3, 1].Value2);
             Assert.Equal("5", book.Worksheets["Tasks"].Cells[3, 2].Value2);
-            Assert.Equal("capacity", book.Worksheets["Resources"].Cells[1, 2].Value2);
+            Assert.Equal("4", book.Worksheets["Resources"].Cells[2, 2].Value2);
             Assert.Empty(messages);
         }
 
@@ -165,7 +168,7 @@ namespace Tests
             ChooseProject("Echo");
             Choose("job_dropdown", "Third job");
 
-            RunAndWaitForResults("Resources");
+            RunAndWaitForResults();
             Assert.Equal("book.json", ConsoleText().Split('\n')[0].Trim());
             Assert.Equal("Crew", book.Worksheets["Resources"].Cells[2, 1].Value2);
             Assert.Equal("2.5", book.Worksheets["Tasks"].Cells[2, 2].Value2);
@@ -178,7 +181,7 @@ namespace Tests
             LogIn(Token);
             ChooseProject("Resource Constrained Scheduling");
 
-            RunAndWaitForResults("Tasks");
+            RunAndWaitForResults();
             WaitFor(() => ConsoleText().Contains("Resources: 2 rows"));
             Assert.StartsWith("book.xlsx", ConsoleText());
             Assert.Equal("Design", book.Worksheets["Tasks"].Cells[2, 1].Value2);

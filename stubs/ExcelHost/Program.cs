@@ -39,7 +39,12 @@ namespace ExcelHost
             Controls.Add(sheets);
             Controls.Add(ribbon.Control);
             Timer timer = new Timer { Interval = 500, Enabled = true };
-            timer.Tick += (s, e) => ShowSheets();
+            timer.Tick += (s, e) =>
+            {
+                // Results written from another thread meanwhile are shown at the next tick.
+                try { ShowSheets(); }
+                catch (Exception) { shown = -1; }
+            };
             Shown += (s, e) => ribbon.PerformLoad();
         }
 
