@@ -20,6 +20,7 @@ foreach (var f in db.files)
     f.content = null;
 }
 var secret = RandomNumberGenerator.GetBytes(32);
+var lastFileId = db.files.Select(f => f.id).DefaultIfEmpty().Max();
 var runs = new Dictionary<uint, CancellationTokenSource>();
 var uploads = new Dictionary<(uint, string), string>();
 var channels = new Dictionary<string, List<Client>>();
@@ -234,7 +235,7 @@ app.Run();
 
 string Sign(string text) => Convert.ToHexString(HMACSHA256.HashData(secret, Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
 
-uint NextFileId() => db.files.Concat(db.outputs).Select(f => f.id).DefaultIfEmpty().Max() + 1;
+uint NextFileId() => ++lastFileId;
 
 async Task Broadcast(uint job_id, string eventName, object data)
 {
