@@ -203,9 +203,6 @@ app.Map("/app/{key}", async (HttpContext ctx, string key) =>
             var channel = (string?)data?["channel"] ?? "";
             switch ((string?)message["event"])
             {
-                case "pusher:ping":
-                    await client.Send(new JsonObject { ["event"] = "pusher:pong", ["data"] = "{}" });
-                    break;
                 case "pusher:subscribe":
                     var channelData = (string?)data!["channel_data"] ?? "";
                     if (!channel.StartsWith("presence-") || (string?)data["auth"] == key + ":" + Sign($"{client.socket_id}:{channel}:{channelData}"))

@@ -1,6 +1,5 @@
 // Stand-in for Excel's interop types, which can't run here: only the members that the add-in and its
 // host use, over ClosedXML, so that the workbook is a real .xlsx file.
-using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
@@ -68,10 +67,10 @@ namespace Microsoft.Office.Interop.Excel
 
         public int Count { get { return workbook.book.Worksheets.Count; } }
 
-        /// <summary>A sheet by name or by position from 1; throws when there is none.</summary>
-        public Worksheet this[object index]
+        /// <summary>A sheet by name; throws when there is none.</summary>
+        public Worksheet this[string name]
         {
-            get { return new Worksheet(workbook, index is string ? workbook.book.Worksheet((string)index) : workbook.book.Worksheet(Convert.ToInt32(index))); }
+            get { return new Worksheet(workbook, workbook.book.Worksheet(name)); }
         }
 
         /// <summary>Adds a sheet before the active one.</summary>

@@ -172,7 +172,7 @@ namespace PusherClient
                 pending[channelName] = subscribed;
             }
             JObject data = new JObject { ["channel"] = channelName };
-            if (channelName.StartsWith("presence-") || channelName.StartsWith("private-"))
+            if (channelName.StartsWith("presence-"))
             {
                 JObject auth = JObject.Parse(options.Authorizer.Authorize(channelName, socket_id));
                 data["auth"] = auth["auth"];
@@ -227,9 +227,6 @@ namespace PusherClient
                     socket_id = (string)JObject.Parse((string)message["data"])["socket_id"];
                     ConnectionStateChanged?.Invoke(this, ConnectionState.Connected);
                     connected.TrySetResult(true);
-                    break;
-                case "pusher:ping":
-                    Send("pusher:pong", new JObject());
                     break;
                 case "pusher:error":
                 case "pusher:subscription_error":
