@@ -140,6 +140,24 @@ namespace Tests
         }
 
         [Fact]
+        public void ProjectWithoutJobsDisablesRun()
+        {
+            belveRix.belveRix service = new belveRix.belveRix();
+            service.Login(Token);
+            belveRix.Project empty = service.CreateProject("No jobs", "", new belveRix.ApplicationIdentifier("echo"));
+            LogIn(Token);
+            ComboBox projects = (ComboBox)Open<SelectProjectForm>().Controls["project_box"];
+            projects.SelectedIndex = projects.Items.Cast<belveRix.Project>().ToList().FindIndex(p => p.name == "No jobs");
+            ChooseProject("Echo");
+            service.DeleteProject(empty);
+
+            Assert.Equal("No jobs", Ribbon<RibbonButton>("change_project_button").Label);
+            Assert.Empty(Ribbon<RibbonDropDown>("job_dropdown").Items);
+            Assert.False(Ribbon<RibbonButton>("run_button").Enabled);
+            Assert.False(Ribbon<RibbonButton>("show_results_button").Enabled);
+        }
+
+        [Fact]
         public void JsonUploadPerSheetWithJobName()
         {
             LogIn(Token);

@@ -138,6 +138,28 @@ namespace Tests
         }
 
         [Fact]
+        public void SwitchingJobsStopsTheEarlierJobsEvents()
+        {
+            belveRix.belveRix service = LoggedIn();
+            Project project = service.GetProjects().First();
+            service.GetJobs(project);
+            Job earlier = service.CreateJob("Earlier", project);
+            service.UploadJobInputFile(project, earlier, "earlier.json", Encoding.UTF8.GetBytes("{\"A\": [1]}"), 2u);
+            StringBuilder stale = new StringBuilder();
+            Activate(service, earlier, s => stale.Append(s), f => stale.Append("finished"));
+            Activate(service, service.CreateJob("Later", project), s => { }, f => { });
+
+            belveRix.belveRix other = LoggedIn();
+            bool finished = false;
+            Activate(other, other.GetJobs(other.GetProjects().First()).Single(j => j.name == "Earlier"), s => { }, f => finished = f);
+            other.QueueActiveJob().Wait();
+            WaitFor(() => finished);
+            Settle();
+            Assert.Equal("", stale.ToString());
+            Assert.Equal("", service.GetActiveJobConsoleOutput());
+        }
+
+        [Fact]
         public void CancelledJobHasNoResults()
         {
             belveRix.belveRix service = LoggedIn();
@@ -155,7 +177,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ProjectsAndJobsAreCreatedAndDeleted()
+        public async System.Threading.Tasks.Task ProjectsAndJobsAreCreatedAndDeleted()
         {
             belveRix.belveRix service = LoggedIn();
             Project project = service.CreateProject("Created", "by a test", new ApplicationIdentifier("echo"));
@@ -165,9 +187,23 @@ namespace Tests
             Assert.Same(job, service.GetJobs(project).Single());
             Assert.Contains(service.GetProjects(), p => p.name == "Created");
 
+            // A project loaded at login takes a new job before its jobs were asked for.
+            belveRix.belveRix other = LoggedIn();
+            Project loaded = other.GetProjects().Single(p => p.name == "Created");
+            Job added = other.CreateJob("Added job", loaded);
+            Assert.Equal(new[] { "New job", "Added job" }, other.GetJobs(loaded).Select(j => j.name));
+
             service.DeleteProject(project);
             Assert.DoesNotContain(project, service.GetProjects());
+            Assert.DoesNotContain(project, service.GetProjects(new ApplicationIdentifier("echo")));
             Assert.DoesNotContain(LoggedIn().GetProjects(), p => p.name == "Created");
+            await Assert.ThrowsAsync<InvalidOperationException>(() => service.SetActiveJob(job, s => { }, f => { }));
+
+            // The other client's job is gone from the service: queueing fails and it stays active.
+            await other.SetActiveJob(added, s => { }, f => { });
+            await Assert.ThrowsAsync<InvalidOperationException>(() => other.QueueActiveJob());
+            Assert.False(other.IsActiveJobCompleted());
+            Assert.Equal("", other.GetActiveJobConsoleOutput());
         }
 
         [Fact]

@@ -203,7 +203,9 @@ namespace obdaVia
             {
                 token.Close();
                 // The order of these two adds fixes the dropdown indices: 0 is Json upload and 1
-                // is Excel upload. SetAvailableOptions selects by those indices.
+                // is Excel upload. SetAvailableOptions selects by those indices. A later login
+                // clears the items first.
+                output_dropdown.Items.Clear();
                 output_dropdown.Items.Add(json_output);
                 output_dropdown.Items.Add(excel_output);
                 collate_checkbox.Checked = true;
@@ -354,11 +356,19 @@ namespace obdaVia
                 // as the key here and in job_dropdown_SelectionChanged.
                 job_index_map[i++] = job;
             }
-            // If the project has no jobs, the lookup on the next line finds no key 0 and throws
-            // KeyNotFoundException.
-            job_dropdown.SelectedItemIndex = 0;
-            belveRix.Job job_to_set = job_index_map[job_dropdown.SelectedItemIndex];
-            melnovex.SetActiveJob(job_to_set, updateConsole, isCompleted);
+            // A project with no jobs leaves the job list empty, and Run and Show Results are
+            // disabled, as no job of it can be made active.
+            if (jobs.Count > 0)
+            {
+                job_dropdown.SelectedItemIndex = 0;
+                belveRix.Job job_to_set = job_index_map[job_dropdown.SelectedItemIndex];
+                melnovex.SetActiveJob(job_to_set, updateConsole, isCompleted);
+            }
+            else
+            {
+                run_button.Enabled = false;
+                show_results_button.Enabled = false;
+            }
 
             // This must run before projectform is set to null, because SetAvailableOptions reads
             // the selected application from it.
@@ -391,7 +401,7 @@ namespace obdaVia
                 add_jobname_checkbox.Checked = false;
                 add_jobname_checkbox.Enabled = true;
                 collate_checkbox.Checked = true;
-                collate_checkbox.Enabled = false;
+                collate_checkbox.Enabled = true;
             }
         }
 
@@ -533,7 +543,8 @@ namespace obdaVia
             if (collate_checkbox.Checked)
             {
                 // This drops the trailing comma left by the loop. If no sheet converted, json is
-                // empty, Remove throws, and run_button_Click reports a failed upload.
+                // empty, Remove throws, and run_button_Click reports a failed upload and queues
+                // nothing.
                 json = json.Remove(json.Length - 1, 1);
                 json = "{" + json + "}";
                 byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(json);
@@ -569,6 +580,7 @@ namespace obdaVia
                 catch
                 {
                     MessageBox.Show("Failed to upload file.");
+                    return;
                 }
 
                 try

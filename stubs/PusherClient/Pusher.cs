@@ -91,6 +91,8 @@ namespace PusherClient
         public void Unsubscribe()
         {
             IsSubscribed = false;
+            // A closed connection has no subscriptions left on the server.
+            if (pusher.State != WebSocketState.Open) return;
             pusher.Send("pusher:unsubscribe", new JObject { ["channel"] = Name });
         }
 
@@ -180,6 +182,14 @@ namespace PusherClient
             }
             Send("pusher:subscribe", data);
             return subscribed.Task;
+        }
+
+        internal WebSocketState State => socket.State;
+
+        public Task DisconnectAsync()
+        {
+            socket.Close();
+            return Task.CompletedTask;
         }
 
         public void UnbindAll()

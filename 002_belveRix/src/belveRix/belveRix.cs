@@ -177,6 +177,7 @@ namespace belveRix
             if (_pusher != null)
             {
                 _pusher.UnbindAll();
+                _pusher.DisconnectAsync().Wait();
             }
         }
 
@@ -266,11 +267,11 @@ namespace belveRix
 
         #region Set
         /// <summary>
-        /// async void: exceptions thrown after the first await cannot be caught by the caller. The
-        /// job must come from GetJobs or CreateJob, because job_map is keyed by those Job
-        /// instances.
+        /// Exceptions, such as an unknown job or a failed subscription, end up in the returned
+        /// task. The job must come from GetJobs or CreateJob, because job_map is keyed by those
+        /// Job instances.
         /// </summary>
-        public async void SetActiveJob(Job job, Action<string> callback_stdout, Action<bool> callback_finished)
+        public async Task SetActiveJob(Job job, Action<string> callback_stdout, Action<bool> callback_finished)
         {
             if (!job_map.ContainsKey(job))
             {
@@ -279,17 +280,18 @@ namespace belveRix
             selected_job = job_map[job];
             selected_project = selected_job.project;
 
-            // A new Pusher connection is made on every call. It authorizes with the bearer token,
-            // which must be set by Login beforehand.
+            // A new Pusher connection is made on every call, and the previous one is closed. It
+            // authorizes with the bearer token, which must be set by Login beforehand.
             await InitPusher().ConfigureAwait(false);
 
-            // A channel that is still subscribed is only dropped here, not unsubscribed. Logout
-            // unsubscribes whatever channel is current at that time.
+            // A channel that is still subscribed is unsubscribed here, so the previous job's events
+            // no longer reach this job. Logout unsubscribes whatever channel is current at that
+            // time.
             if (_presence_channel != null)
             {
                 if (_presence_channel.IsSubscribed)
                 {
-                    _presence_channel = null;
+                    _presence_channel.Unsubscribe();
                 }
             }
 
@@ -336,9 +338,13 @@ namespace belveRix
             selected_job.output = "";
             selected_job.status = 1;
             // The job is marked as waiting and its output is cleared locally before the request is
-            // sent. If the request fails, QueueJobAsync returns null and selected_job becomes
-            // null, and later active-job calls then throw "No active job".
+            // sent. If the request fails, QueueJobAsync returns null, the job stays active and this
+            // throws.
             InternalJob job = await QueueJobAsync(selected_job).ConfigureAwait(false);
+            if (job == null)
+            {
+                throw new InvalidOperationException("Job not queued");
+            }
             selected_job = job;
         }
 
@@ -502,8 +508,12 @@ namespace belveRix
             {
                 throw new InvalidOperationException("Invalid application");
             }
-            // A failed create returns null, and the Project constructor then receives null.
+            // A failed create returns null, as an unknown application does above.
             InternalProject iproject = PostCreateProjectAsync(name, description, application.id).Result;
+            if (iproject == null)
+            {
+                return null;
+            }
             Project project = new Project(iproject);
             projects.Add(project);
             project_map[project] = iproject;
@@ -525,11 +535,21 @@ namespace belveRix
             }
             InternalProject iproject = project_map[project];
             // Blocks on the delete. Local state is only cleared when the server answers true.
-            // projects_per_application and job_map are not touched here.
             if (DeleteProject(iproject).Result)
             {
                 projects.Remove(project);
                 project_map.Remove(project);
+                foreach (List<Project> application_projects in projects_per_application.Values)
+                {
+                    application_projects.Remove(project);
+                }
+                if (jobs_per_project.ContainsKey(project))
+                {
+                    foreach (Job job in jobs_per_project[project])
+                    {
+                        job_map.Remove(job);
+                    }
+                }
                 jobs_per_project.Remove(project);
                 // This only clears the local parameter, so the caller's reference is unaffected.
                 project = null;
@@ -544,8 +564,15 @@ namespace belveRix
             {
                 throw new InvalidOperationException("Invalid project");
             }
+            // The project's jobs are loaded first, if they are not yet, so the new job is added to
+            // that list once.
+            GetJobs(project);
             // HARD CODED PRIORITY
             InternalJob ijob = PostCreateJobAsync(name, 100, project.id).Result;
+            if (ijob == null)
+            {
+                return null;
+            }
             ijob.project = project_map[project];
             Job job = new Job(ijob);
             // The new job is added to the cached list and to job_map, so it can be made active at
@@ -641,12 +668,16 @@ namespace belveRix
             List<OutputFile> files = GetOutputFilenamesAsync(selected_project, selected_job).Result;
             // Replaces the cached job with a fresh copy from the server. The fresh copy has no
             // project reference, and its output comes from the server rather than from the
-            // streamed text.
-            selected_job = GetJobAsync(selected_job).Result;
+            // streamed text. A failed request keeps the cached job.
+            InternalJob job = GetJobAsync(selected_job).Result;
+            if (job != null)
+            {
+                selected_job = job;
+            }
 
-            // Both requests block. Completion needs status 4 and at least one output file. If the
-            // output-file request fails, files is null and Count throws.
-            return selected_job.status == 4 && files.Count > 0;
+            // Both requests block. Completion needs status 4 and at least one output file, so a
+            // failed request gives false.
+            return job != null && selected_job.status == 4 && files != null && files.Count > 0;
         }
 
         #endregion
@@ -669,6 +700,10 @@ namespace belveRix
 
         private async Task InitPusher()
         {
+            if (_pusher != null)
+            {
+                await _pusher.DisconnectAsync().ConfigureAwait(false);
+            }
             HttpAuthorizer hauth = new HttpAuthorizer(client.BaseAddress + "broadcasting/auth", token);
             // Encrypted is set to true, so the connection uses TLS. Channel auth posts to the
             // service's broadcasting/auth endpoint.

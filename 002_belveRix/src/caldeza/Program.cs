@@ -10,6 +10,12 @@ namespace caldeza {
             belveRix.belveRix e = new belveRix.belveRix();
 
             bool res = e.Login("YOUR_ACCESS_TOKEN");
+            // A failed login, or an account without projects, has no first project to show.
+            if (!res || e.GetProjects().Count == 0)
+            {
+                Console.WriteLine(res);
+                return;
+            }
 
             Console.WriteLine(e.GetProjects()[0].name);
 
