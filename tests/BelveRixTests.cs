@@ -151,7 +151,7 @@ namespace Tests
 
             belveRix.belveRix other = LoggedIn();
             bool finished = false;
-            Activate(other, other.GetJobs(other.GetProjects().First()).Single(j => j.name == "Earlier"), s => { }, f => finished = f);
+            Activate(other, other.GetJobs(other.GetProjects().First()).Single(j => j.id == earlier.id), s => { }, f => finished = f);
             other.QueueActiveJob().Wait();
             WaitFor(() => finished);
             Settle();
@@ -177,7 +177,7 @@ namespace Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task ProjectsAndJobsAreCreatedAndDeleted()
+        public void ProjectsAndJobsAreCreatedAndDeleted()
         {
             belveRix.belveRix service = LoggedIn();
             Project project = service.CreateProject("Created", "by a test", new ApplicationIdentifier("echo"));
@@ -197,11 +197,11 @@ namespace Tests
             Assert.DoesNotContain(project, service.GetProjects());
             Assert.DoesNotContain(project, service.GetProjects(new ApplicationIdentifier("echo")));
             Assert.DoesNotContain(LoggedIn().GetProjects(), p => p.name == "Created");
-            await Assert.ThrowsAsync<InvalidOperationException>(() => service.SetActiveJob(job, s => { }, f => { }));
+            Assert.IsType<InvalidOperationException>(service.SetActiveJob(job, s => { }, f => { }).Exception.InnerException);
 
             // The other client's job is gone from the service: queueing fails and it stays active.
-            await other.SetActiveJob(added, s => { }, f => { });
-            await Assert.ThrowsAsync<InvalidOperationException>(() => other.QueueActiveJob());
+            other.SetActiveJob(added, s => { }, f => { }).Wait();
+            Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => other.QueueActiveJob().Wait()).InnerException);
             Assert.False(other.IsActiveJobCompleted());
             Assert.Equal("", other.GetActiveJobConsoleOutput());
         }
