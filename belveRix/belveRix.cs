@@ -245,8 +245,7 @@ namespace belveRix
                 }
             }
             // An unknown identifier gives an empty read-only list rather than null.
-            List<Project> r = new List<Project>();
-            return r.AsReadOnly();
+            return new List<Project>().AsReadOnly();
         }
         public IList<Job> GetJobs(Project project)
         {
@@ -694,7 +693,7 @@ namespace belveRix
 
         private void _pusher_ConnectionStateChanged(object sender, ConnectionState state)
         {
-            log += $"Connection state: {state.ToString()}\n";
+            log += $"Connection state: {state}\n";
         }
         #endregion
 
@@ -764,10 +763,9 @@ namespace belveRix
         {
             InternalProject internal_project = project_map[project];
 
-            List<ProjectFile> project_files = new List<ProjectFile>();
             // Blocks on the request. A failed request returns null, which is stored as is and
             // makes the matching loop below throw.
-            project_files = GetProjectFilesAsync(project_map[project]).Result;
+            List<ProjectFile> project_files = GetProjectFilesAsync(project_map[project]).Result;
             projectfiles[project] = project_files;
 
             jobs_per_project[project] = new List<Job>();
@@ -784,8 +782,7 @@ namespace belveRix
                 jobs_per_project[project].Add(job);
                 
                 //Load Input Files
-                List<AssignedInputFile> inputfiles = new List<AssignedInputFile>();
-                inputfiles = GetJobInputFilesAsync(internal_project, ejob).Result;
+                List<AssignedInputFile> inputfiles = GetJobInputFilesAsync(internal_project, ejob).Result;
                 job_inputfiles[job] = inputfiles;
 
                 // Pairs each input assignment with its project file by file_id. This is nested
