@@ -302,16 +302,12 @@ namespace obdaVia
                     foreach (KeyValuePair<string, JToken> sheet_property in json)
                     {
                         Worksheet ws = null;
-                        addExcelSheet(sheet_property.Key.ToString(), ref ws);
+                        addExcelSheet(sheet_property.Key, ref ws);
 
-                        var tablename = sheet_property.Key.ToString();
-                        var tablevalues = sheet_property.Value.ToString();
-
-                        System.Data.DataTable table = new System.Data.DataTable();
                         // Json.NET reads an array of objects into a DataTable, with property names
                         // becoming columns. The column names are written as the first row, above
                         // the data.
-                        table = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Data.DataTable>(sheet_property.Value.ToString());
+                        System.Data.DataTable table = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Data.DataTable>(sheet_property.Value.ToString());
 
                         List<object[]> input_data = new List<object[]>();
                         List<object> column_headers = new List<object>();
@@ -350,7 +346,7 @@ namespace obdaVia
             foreach (var job in jobs)
             {
                 RibbonDropDownItem item = this.Factory.CreateRibbonDropDownItem();
-                item.Label = job.name.ToString();
+                item.Label = job.name;
                 job_dropdown.Items.Add(item);
                 // The keys are the dropdown positions, so SelectedItemIndex can be used directly
                 // as the key here and in job_dropdown_SelectionChanged.
@@ -414,7 +410,6 @@ namespace obdaVia
             if (oWB.Saved == false)
                 oWB.Save();
 
-            Worksheet ws = oWB.ActiveSheet;
             // The workbook is marked as saved so Excel does not report unsaved changes caused only
             // by the upload.
             oWB.Saved = true;
@@ -433,9 +428,8 @@ namespace obdaVia
         {
             System.Data.DataTable table = new System.Data.DataTable();
             JArray jArray = new JArray();
-            JObject jObject = new JObject();
 
-            Range range = ws.UsedRange as Range;
+            Range range = ws.UsedRange;
             int rows = range.Rows.Count;
             int cols = range.Columns.Count;
 
@@ -451,11 +445,10 @@ namespace obdaVia
             for (int i = 1; i <= cols; ++i)
             {
                 Range cell1 = (range.Cells[1, i] as Microsoft.Office.Interop.Excel.Range);
-                Range cell2 = (range.Cells[2, i] as Microsoft.Office.Interop.Excel.Range);
                 // Row 1 supplies the column names. A blank header cell has a null Value2, so
                 // ToString throws and the whole sheet is skipped by the caller.
                 columns.Add(cell1.Value2.ToString());
-                table.Columns.Add(columns[i - 1].ToString());
+                table.Columns.Add(columns[i - 1]);
             }
 
             for (int i = 2; i <= rows; ++i)
@@ -497,10 +490,9 @@ namespace obdaVia
                 jArray.Add(jCurRow);
                 table.Rows.Add(currentRow);
             }
-            jObject[ws.Name] = jArray;
             // This returns a bare "name":value fragment without braces, so the caller can either
             // join fragments into one object or wrap each one on its own.
-            return "\"" + ws.Name + "\":" + jObject[ws.Name].ToString();
+            return "\"" + ws.Name + "\":" + jArray.ToString();
         }
 
         private void upload_json()
